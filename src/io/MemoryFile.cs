@@ -1,0 +1,210 @@
+using System;
+using com.galnotia.sw.core.system;
+using System.Threading.Tasks;
+using System.Threading;
+using System.IO;
+using System.IO.MemoryMappedFiles;
+
+namespace com.galnotia.sw.core.io
+{
+    public class MemoryFile : BaseClass
+    {
+        private const string EXT_MUTEX = ".memory.mutex";
+        private const string EXT_MMF = ".mmf";
+
+        public MemoryFile()
+        {
+            try
+            {
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+            }
+        }
+
+        /// <summary>
+        /// Content must be non-empty; an empty string makes the view size zero and is rejected
+        /// before any lock is taken.
+        /// </summary>
+        public static bool Write(string FileName, string Content)
+        {
+            Mutex _Mutex = null;
+            MemoryMappedFile _MemoryMappedFile = null;
+            StreamWriter _StreamWriter = null;
+
+            try
+            {
+                if (string.IsNullOrEmpty(FileName) || string.IsNullOrEmpty(Content)) throw new Exception("No file name or content was supplied");
+
+                try
+                {
+                    // All processes share one mutex per lower-cased name, so "Orders" and "orders"
+                    // lock the same entry; if opening fails, a new unowned mutex is created under
+                    // that name.
+                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower() + EXT_MUTEX);
+                }
+                catch (Exception)
+                {
+                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower() + EXT_MUTEX);
+                }
+
+                if (_Mutex.WaitOne())
+                {
+                    // The capacity is the UTF-8 byte count of Content, e.g. "abc" gives 3 bytes,
+                    // yet WriteLine adds a line break and StreamWriter may add a preamble, so the
+                    // written bytes can exceed this size.
+                    _MemoryMappedFile = MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, System.Text.Encoding.UTF8.GetByteCount(Content));
+                    _StreamWriter = new StreamWriter(_MemoryMappedFile.CreateViewStream());
+
+                    _StreamWriter.WriteLine(Content);
+                    _StreamWriter.Close();
+                }
+
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            finally
+            {
+                // The mapping is dropped without Dispose, so the shared memory lives on until this
+                // object is finalized.
+                _MemoryMappedFile = null;
+
+                if (_Mutex != null)
+                {
+                    // ReleaseMutex runs even when WaitOne was never reached, such as after an
+                    // exception from CreateOrOpen; that release then throws from finally.
+                    _Mutex.ReleaseMutex();
+                    _Mutex.Dispose();
+                }
+
+                if (_StreamWriter != null)
+                {
+                    _StreamWriter.Close();
+                    _StreamWriter.Dispose();
+                }
+
+                _Mutex = null;
+            }
+        }
+
+        public static async Task<bool> WriteAsync(string FileName, string Content)
+        {
+            return await Task.Run(() => Write(FileName, Content));
+        }
+
+        public static bool Write<T>(T Data)
+        {
+            try
+            {
+                if (Data == null) throw new Exception("No data submited");
+
+                // The lower-cased full type name is the shared name, so every writer of the same T
+                // overwrites one entry.
+                return Write(typeof(T).FullName.ToLower(), Serialize(Data));
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            finally
+            {
+            }
+        }
+
+        public static async Task<bool> WriteAsync<T>(T Data)
+        {
+            return await Task.Run(() => Write<T>(Data));
+        }
+
+        public static string Read(string FileName)
+        {
+            Mutex _Mutex = null;
+            StreamReader _StreamReader = null;
+
+            try
+            {
+                try
+                {
+                    // FileName is not checked, so null throws here and the method returns null.
+                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower() + EXT_MUTEX);
+                }
+                catch (Exception)
+                {
+                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower() + EXT_MUTEX);
+                }
+
+                if (_Mutex.WaitOne())
+                {
+                    // OpenExisting fails when no process still holds the mapping open, and the
+                    // catch turns that into null.
+                    using (var _MemoryMappedFile = MemoryMappedFile.OpenExisting(FileName.ToLower() + EXT_MMF))
+                    {
+                        _StreamReader = new StreamReader(_MemoryMappedFile.CreateViewStream());
+                        // Only the first line comes back, so multi-line content is truncated at
+                        // its first line break.
+                        var _Content = _StreamReader.ReadLine();
+
+                        return _Content;
+                    }
+                }
+
+                return null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+            finally
+            {
+                if (_Mutex != null)
+                {
+                    _Mutex.ReleaseMutex();
+                    _Mutex.Dispose();
+                }
+
+                if (_StreamReader != null)
+                {
+                    _StreamReader.Close();
+                    _StreamReader.Dispose();
+                }
+
+                _Mutex = null;
+            }
+        }
+
+        public static async Task<string> ReadAsync(string FileName)
+        {
+            return await Task.Run(() => Read(FileName));
+        }
+
+        public static T Read<T>()
+        {
+            try
+            {
+                // A missing or failed read passes null into Deserialize; any exception gives
+                // default(T).
+                return Deserialize<T>(Read(typeof(T).FullName.ToLower()));
+            }
+            catch (Exception)
+            {
+                return default(T);
+            }
+            finally
+            {
+            }
+        }
+
+        public static async Task<T> ReadAsync<T>()
+        {
+            return await Task.Run(() => Read<T>());
+        }
+
+
+    }
+}

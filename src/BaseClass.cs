@@ -13,6 +13,8 @@ namespace com.galnotia.sw.core
         private Guid _Id = Guid.Empty;
         private bool _Disposed = false;
 
+        public Guid Id { get => _Id; set => _Id = value; }
+
         public BaseClass()
         {
             try

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.FtpClient;
+using FluentFTP;
 using System.Threading.Tasks;
 
 using Renci.SshNet;

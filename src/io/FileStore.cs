@@ -1,11 +1,10 @@
 using com.galnotia.sw.core.data;
-using com.galnotia.sw.model;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Linq.Dynamic;
+using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using System.Runtime.Caching;
 using System.IO;
@@ -28,10 +27,9 @@ namespace com.galnotia.sw.core.io
                 Cache[CacheName] = new Dictionary<string, object>();
 
             // The folder is created only when missing. An existing folder is used as it is.
-            if (!Directory.Exists(DirectoryName))
+            if (!System.IO.Directory.Exists(DirectoryName))
             {
-                Directory.CreateDirectory(DirectoryName);
-                File.WriteAllText(Path.Combine(DirectoryName, EntityFileName), "");
+                System.IO.Directory.CreateDirectory(DirectoryName);
             }
         }
         private List<TEntity> Load<TEntity>()

@@ -347,11 +347,11 @@ namespace com.galnotia.sw.core.io
 
                 // A relative name resolves against the current directory, not the application path
                 // that Write uses.
-                if (!File.Exists(FileName)) throw new Exception("Source file " + FileName + " does not exist. Delete failed.");
+                if (!System.IO.File.Exists(FileName)) throw new Exception("Source file " + FileName + " does not exist. Delete failed.");
 
-                File.Delete(FileName);
+                System.IO.File.Delete(FileName);
 
-                return !File.Exists(FileName);
+                return !System.IO.File.Exists(FileName);
             }
             catch (Exception)
             { return false; }
@@ -382,12 +382,12 @@ namespace com.galnotia.sw.core.io
             {
                 if (string.IsNullOrEmpty(FileNameSource) || string.IsNullOrEmpty(FileNameDestination)) throw new Exception("Both source and destination file parameters must be supplied");
 
-                if (!File.Exists(FileNameSource)) throw new Exception("Source file " + FileNameSource + " does not exist. Copy failed.");
+                if (!System.IO.File.Exists(FileNameSource)) throw new Exception("Source file " + FileNameSource + " does not exist. Copy failed.");
 
                 // The last argument allows an existing destination to be overwritten.
-                File.Copy(FileNameSource, FileNameDestination, true);
+                System.IO.File.Copy(FileNameSource, FileNameDestination, true);
 
-                return File.Exists(FileNameDestination);
+                return System.IO.File.Exists(FileNameDestination);
             }
             catch (Exception)
             { return false; }
@@ -418,15 +418,15 @@ namespace com.galnotia.sw.core.io
             {
                 if (string.IsNullOrEmpty(FileNameSource) || string.IsNullOrEmpty(FileNameDestination)) throw new Exception("Both source and destination file parameters must be supplied");
 
-                if (!File.Exists(FileNameSource)) throw new Exception("Source file " + FileNameSource + " does not exist. Move failed.");
+                if (!System.IO.File.Exists(FileNameSource)) throw new Exception("Source file " + FileNameSource + " does not exist. Move failed.");
 
                 // The destination is deleted first because File.Move fails when the target exists;
                 // if the move then fails, the old destination is already gone.
-                if (File.Exists(FileNameDestination)) File.Delete(FileNameDestination);
+                if (System.IO.File.Exists(FileNameDestination)) System.IO.File.Delete(FileNameDestination);
 
-                File.Move(FileNameSource, FileNameDestination);
+                System.IO.File.Move(FileNameSource, FileNameDestination);
 
-                return File.Exists(FileNameDestination);
+                return System.IO.File.Exists(FileNameDestination);
             }
             catch (Exception)
             { return false; }
@@ -463,22 +463,22 @@ namespace com.galnotia.sw.core.io
 
                 if (ShadowCopies < 1) throw new Exception("Shadow copies must be greater/equal 1");
 
-                if (File.Exists(FileName))
+                if (System.IO.File.Exists(FileName))
                 {
                     // The oldest copy is deleted first so that moving N-1 onto N does not fail.
-                    if (File.Exists(FileName + "." + ShadowCopies.ToString())) File.Delete(FileName + "." + ShadowCopies.ToString());
+                    if (System.IO.File.Exists(FileName + "." + ShadowCopies.ToString())) System.IO.File.Delete(FileName + "." + ShadowCopies.ToString());
 
                     // The loop counts down so that each target slot is already free when a file
                     // moves into it.
                     for (int i = ShadowCopies - 1; i > 0; i--)
-                        if (File.Exists(FileName + "." + i.ToString())) File.Move(FileName + "." + i.ToString(), FileName + "." + (i + 1).ToString());
+                        if (System.IO.File.Exists(FileName + "." + i.ToString())) System.IO.File.Move(FileName + "." + i.ToString(), FileName + "." + (i + 1).ToString());
 
-                    if (File.Exists(FileName))
+                    if (System.IO.File.Exists(FileName))
                     {
-                        File.Move(FileName, FileName + ".1");
+                        System.IO.File.Move(FileName, FileName + ".1");
                         // After the move FileName no longer exists, so this delete has nothing
                         // left to remove.
-                        File.Delete(FileName);
+                        System.IO.File.Delete(FileName);
                     }
 
                     return true;

@@ -167,9 +167,9 @@ namespace com.galnotia.sw.core.io
                     {
                         _StreamWriter.AutoFlush = true;
                         if (WriteLine)
-                            await _StreamWriter.WriteLineAsync(Content);
+                            _StreamWriter.WriteLine(Content);
                         else
-                            await _StreamWriter.WriteAsync(Content);
+                            _StreamWriter.Write(Content);
                         _StreamWriter.Flush();
                         _StreamWriter.Close();
                     }
@@ -295,7 +295,7 @@ namespace com.galnotia.sw.core.io
                 {
                     using (StreamReader _StreamReader = new StreamReader((string.IsNullOrEmpty(Path)) ? com.galnotia.sw.core.system.Environment.AppPath(new string[] { FileName }) : System.IO.Path.Combine(Path, FileName), Encoding ?? System.Text.Encoding.UTF8))
                     {
-                        return await _StreamReader.ReadToEndAsync();
+                        return _StreamReader.ReadToEnd();
                     }
                 }
                 else
@@ -304,7 +304,7 @@ namespace com.galnotia.sw.core.io
             catch (Exception ex) { return string.Empty; }
             finally
             {
-                // The lock is released only after the awaited read has finished.
+                // The read is not awaited, so the lock is released on the thread that took it.
                 if (Mutex != null)
                 {
                     Mutex.ReleaseMutex();

@@ -53,13 +53,13 @@ namespace com.galnotia.sw.core.io
 
                 if (_Mutex.WaitOne())
                 {
-                    // The capacity is the UTF-8 byte count of Content, e.g. "abc" gives 3 bytes,
-                    // yet WriteLine adds a line break and StreamWriter may add a preamble, so the
-                    // written bytes can exceed this size.
-                    _MemoryMappedFile = MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, System.Text.Encoding.UTF8.GetByteCount(Content));
+                    // The capacity is the UTF-8 byte count of Content plus one for the NUL that
+                    // ends it, e.g. "abc" gives 4 bytes; the NUL also hides the tail of a longer
+                    // earlier content under the same name.
+                    _MemoryMappedFile = MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, System.Text.Encoding.UTF8.GetByteCount(Content) + 1);
                     _StreamWriter = new StreamWriter(_MemoryMappedFile.CreateViewStream());
 
-                    _StreamWriter.WriteLine(Content);
+                    _StreamWriter.Write(Content + "\0");
                     _StreamWriter.Close();
                 }
 
@@ -146,9 +146,8 @@ namespace com.galnotia.sw.core.io
                     using (var _MemoryMappedFile = MemoryMappedFile.OpenExisting(FileName.ToLower() + EXT_MMF))
                     {
                         _StreamReader = new StreamReader(_MemoryMappedFile.CreateViewStream());
-                        // Only the first line comes back, so multi-line content is truncated at
-                        // its first line break.
-                        var _Content = _StreamReader.ReadLine();
+                        // Everything up to the NUL that Write puts after the content comes back.
+                        var _Content = _StreamReader.ReadToEnd().Split('\0')[0];
 
                         return _Content;
                     }

@@ -122,18 +122,18 @@ namespace com.galnotia.sw.core.io
 
                 if (_Mutex.WaitOne())
                 {
-                    // After an await, execution may continue on another thread, and releasing a
-                    // mutex from a thread that does not own it throws.
+                    // Nothing is awaited while the lock is held, so it is released on the thread
+                    // that took it.
                     using (StreamWriter _StreamWriter = new StreamWriter(string.IsNullOrEmpty(Path) ? system.Environment.AppPath(FileName) : System.IO.Path.Combine(Path, FileName), Append, (Encoding ?? System.Text.Encoding.Unicode)))
                     {
                         _StreamWriter.AutoFlush = true;
 
                         if (WriteLine)
-                            await _StreamWriter.WriteLineAsync(Content);
+                            _StreamWriter.WriteLine(Content);
                         else
-                            await _StreamWriter.WriteAsync(Content);
+                            _StreamWriter.Write(Content);
 
-                        await _StreamWriter.FlushAsync();
+                        _StreamWriter.Flush();
                         _StreamWriter.Close();
                     }
                 }
@@ -169,8 +169,6 @@ namespace com.galnotia.sw.core.io
             }
             finally
             {
-                // This release can throw when the continuation is not on the thread that called
-                // WaitOne.
                 if (_Mutex != null) _Mutex.ReleaseMutex();
             }
         }
@@ -245,7 +243,7 @@ namespace com.galnotia.sw.core.io
                 {
                     using (StreamReader _StreamReader = new StreamReader(string.IsNullOrEmpty(Path) ? system.Environment.AppPath(FileName) : System.IO.Path.Combine(Path, FileName), (Encoding ?? System.Text.Encoding.Unicode)))
                     {
-                        return await _StreamReader.ReadToEndAsync();
+                        return _StreamReader.ReadToEnd();
                     }
                 }
                 else

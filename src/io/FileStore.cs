@@ -508,6 +508,7 @@ namespace com.galnotia.sw.core.io
                 entities = Load<TEntity>();
                 if (entities == null)
                     entities = new List<TEntity>();
+                cache[dataKey] = entities;
             }
 
             return entities;

@@ -573,7 +573,7 @@ namespace com.galnotia.sw.core.io
 			if (String.IsNullOrWhiteSpace(RawProvider_)) throw new ArgumentException("No provider specified.");
 			// Title-casing lets "ftp", "FTP" or "sftp" match the enum names; Enum.TryParse also
 			// accepts numbers, e.g. "1" gives Sftp.
-			RawProvider_ = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(RawProvider_);
+			RawProvider_ = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(RawProvider_.ToLowerInvariant());
 			if (Enum.TryParse(RawProvider_, out ProviderEnum ProcessedProvider_)) return ProcessedProvider_;
 			else throw new ArgumentException($"Invalid provider specified. Passed: {RawProvider_}");
 		}

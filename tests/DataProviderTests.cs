@@ -19,6 +19,8 @@ public class DataProviderTests
         Assert.True(await Provider.SaveAsync("b.txt", new MemoryStream(Encoding.UTF8.GetBytes("bee")), Inner));
 
         Assert.Equal(new byte[] { 1, 2, 3 }, await Provider.GetBytesAsync("a.bin", Inner));
+        Assert.Equal(new byte[] { 1, 2, 3 }, ((MemoryStream)await Provider.GetStreamAsync("a.bin", Inner)).ToArray());
+        Assert.Equal("bee", Encoding.UTF8.GetString(await Provider.GetBytesAsync("b.txt", Inner)));
         Assert.Equal("bee", new StreamReader(await Provider.GetStreamAsync("b.txt", Inner)).ReadToEnd());
         Assert.Empty(await Provider.GetBytesAsync("missing.bin", Inner));
         Assert.Equal(0, (await Provider.GetStreamAsync("missing.bin", Inner)).Length);

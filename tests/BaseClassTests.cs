@@ -69,6 +69,7 @@ public class BaseClassTests
     public void ConnectionString_GivesTheValueOfAKey()
     {
         Assert.Equal("k1", ConnectionStringParser.GetValue("path=/tmp/x;memorykey=k1", "memorykey"));
+        Assert.Equal("/tmp/x", ConnectionStringParser.GetValue("pathway=no; Path=/tmp/x", "path"));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using com.galnotia.sw.core.io;
+using Renci.SshNet.Common;
 using Xunit;
 
 public class DataProviderTests
@@ -46,16 +47,19 @@ public class DataProviderTests
     }
 
     [Fact]
-    public async Task Sftp_SavesReadsAndDeletes()
+    public async Task Sftp_SavesReadsAndDeletes_OnlyOnTheServerWithTheGivenFingerprint()
     {
-        await SavesReadsAndDeletes(new DataProvider(Server("sftp", "TEST_SFTP_PORT", Environment.GetEnvironmentVariable("TEST_SFTP_PATH"))));
+        string Sftp = Server("sftp", "TEST_SFTP_PORT", Environment.GetEnvironmentVariable("TEST_SFTP_PATH"));
+        await SavesReadsAndDeletes(new DataProvider(Sftp + ";fingerprint=" + Environment.GetEnvironmentVariable("TEST_SFTP_FINGERPRINT")));
+
+        await Assert.ThrowsAsync<SshConnectionException>(() => new DataProvider(Sftp).GetBytesAsync("a.bin"));
     }
 
     [Fact]
-    public async Task ProviderNames_AreCaseInsensitive_AndAMissingOrUnknownProviderThrows()
+    public async Task Keys_AreCaseAndSpaceInsensitive_AndAMissingOrUnknownProviderThrows()
     {
         string Dir = Temp.NewDirectory();
-        Assert.True(await new DataProvider("provider=LOCAL;path=" + Dir).SaveAsync("a.txt", new byte[] { 1 }));
+        Assert.True(await new DataProvider("Provider=LOCAL; Path=" + Dir).SaveAsync("a.txt", new byte[] { 1 }));
 
         Assert.Throws<ArgumentException>(() => new DataProvider(" "));
         await Assert.ThrowsAsync<ArgumentException>(() => new DataProvider("path=" + Dir).GetBytesAsync("a.txt"));

@@ -51,7 +51,26 @@ public class FileStoreTests
         Assert.Null(await Store.GetOneAsync<Customer>("Rank == 9"));
         await Assert.ThrowsAsync<InvalidOperationException>(() => Store.GetOneAsync<Customer>("Rank > 3"));
         Assert.False(await Store.UpdateAsync(new Customer { Id = Guid.NewGuid(), Name = "X" }));
+        var First = await Store.GetOneAsync<Customer>("Rank == 1");
+        Assert.False(await Store.UpdateRangeAsync(new[] { new Customer { Id = First.Id, Name = "X" }, new Customer { Id = Guid.NewGuid() } }));
+        Assert.Equal("C1", (await Store.GetOneAsync<Customer>("Rank == 1")).Name);
         Assert.False(await Store.RemoveAsync<Customer>("Rank == 9"));
         Assert.False(await Store.RemoveAsync<Customer>(x => x.Rank == 9));
+    }
+
+    [Fact]
+    public async Task EachStoreKeepsToItsFolder_AndConcurrentAddsOfTwoTypesKeepEveryRecordInItsFile()
+    {
+        string Path = Temp.NewDirectory();
+        var Store = new FileStore(NewStore(Path));
+        new FileStore(NewStore(Temp.NewDirectory()));
+
+        Assert.All(await Task.WhenAll(Enumerable.Range(0, 200).SelectMany(i => new[] {
+            Store.AddAsync(new Customer { Id = Guid.NewGuid(), Rank = i }),
+            Store.AddAsync(new Supplier { Id = Guid.NewGuid() }) })), Assert.True);
+
+        var Reopened = new FileStore(NewStore(Path));
+        Assert.Equal(200, (await Reopened.GetAllAsync<Customer>()).Count());
+        Assert.Equal(200, (await Reopened.GetAllAsync<Supplier>()).Count());
     }
 }

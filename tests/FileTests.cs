@@ -170,7 +170,7 @@ public class FileTests
         Assert.True(await Directory.CreateAsync("made", Under));
         Assert.True(System.IO.Directory.Exists(System.IO.Path.Combine(Under, "made", "")));
         System.IO.File.WriteAllText(System.IO.Path.Combine(Under, "made", "f.txt"), "x");
-        await Directory.DeleteAsync("made", Under);
+        Assert.True(await Directory.DeleteAsync("made", Under));
         Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(Under, "made")));
 
         string Before = Temp.ErrorLog();

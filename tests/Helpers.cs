@@ -17,6 +17,10 @@ public class Customer : BaseClass
     public int Rank { get; set; }
 }
 
+public class Supplier : BaseClass
+{
+}
+
 public static class Temp
 {
     public static string NewDirectory()

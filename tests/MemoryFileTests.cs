@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using com.galnotia.sw.core.io;
 using Xunit;
@@ -15,13 +16,19 @@ public class MemoryFileTests
     }
 
     [Fact]
-    public async Task String_IsReadBackWhole_AlsoWhenItFillsAPageOrFollowsALongerOne()
+    public async Task String_IsReadBackWhole_AlsoWhenItFillsAPageOrFollowsALongerOrShorterOne()
     {
         Assert.True(MemoryFile.Write("galnotia.text", "first line\nsecond line"));
         Assert.Equal("first line\nsecond line", await MemoryFile.ReadAsync("galnotia.text"));
 
         Assert.True(MemoryFile.Write("galnotia.text", "short"));
         Assert.Equal("short", MemoryFile.Read("galnotia.text"));
+
+        string Long = new string('y', 5000);
+        Assert.True(MemoryFile.Write("galnotia.text", Long));
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.Equal(Long, MemoryFile.Read("galnotia.text"));
 
         string Page = new string('x', 4096);
         Assert.True(MemoryFile.Write("galnotia.page", Page));

@@ -20,17 +20,16 @@ namespace com.galnotia.sw.core.data
                 throw new ArgumentException("Connection string or key are empty.");
 
             var parameters = connectionString.Split(';');
-            // StartsWith is a prefix match that ignores case only if the text already matches, so
-            // key "Data" also matches "Data Source=..." and a leading space before the key is not
-            // skipped.
-            var query = parameters.Where(x => x.StartsWith(key));
+            // The key is the text before the first '=', matched whole, with surrounding spaces
+            // ignored and in any case, so key "Data" does not match "Data Source=...".
+            var query = parameters.Where(x => x.Split('=')[0].Trim().Equals(key, StringComparison.OrdinalIgnoreCase));
 
             if (query == null || !query.Any())
                 throw new ArgumentException(string.Format("Connection string doesn't contain a {0} property.", key));
 
-            // SingleOrDefault throws when several parts match the prefix; only the text between
-            // the first and second '=' is returned, so a value containing '=' is cut there.
-            var val = parameters.SingleOrDefault(x => x.StartsWith(key)).Split('=')[1];
+            // SingleOrDefault throws when the key is given twice; the value is everything after
+            // the first '=', so a value containing '=' stays whole.
+            var val = query.SingleOrDefault().Split(new[] { '=' }, 2)[1];
             return val;
         } //GetValue
     } //ConnectionStringParser

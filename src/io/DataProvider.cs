@@ -7,12 +7,14 @@ using FluentFTP;
 using System.Threading.Tasks;
 
 using Renci.SshNet;
+using Renci.SshNet.Common;
 
 namespace com.galnotia.sw.core.io
 {
 	/// <summary>
 	/// Picks FTP, SFTP or local disk per call from a semicolon-separated "key=value" connection
-	/// string, e.g. "provider=sftp;host=h;port=22;username=u;password=p;path=/data".
+	/// string, e.g. "provider=sftp;host=h;port=22;username=u;password=p;path=/data;
+	/// fingerprint=SHA256:..." (SFTP trusts only the server whose host key has that fingerprint).
 	/// </summary>
 	public class DataProvider
 	{
@@ -64,6 +66,15 @@ namespace com.galnotia.sw.core.io
 		private String Path
 		{
 			get => ExtractValueForKey("path");
+		}
+
+		/// <summary>
+		/// The SFTP server's host key fingerprint as "ssh-keygen -lf" prints it, e.g.
+		/// "SHA256:ohD8VZEXGWo6Ez8GSEJQ9WpafgLFsOfLOtGGQCQo6Og".
+		/// </summary>
+		private String Fingerprint
+		{
+			get => ExtractValueForKey("fingerprint");
 		}
 
 		/// <summary>
@@ -226,6 +237,7 @@ namespace com.galnotia.sw.core.io
 
 				using (SftpClient SftpClient = new SftpClient(Host, Int32.Parse(Port), Username, Password))
 				{
+					SftpClient.HostKeyReceived += CheckHostKey;
 					SftpClient.Connect();
 
 					foreach (String FullPath in FullPaths)
@@ -320,6 +332,7 @@ namespace com.galnotia.sw.core.io
 
 				using (SftpClient SftpClient = new SftpClient(Host, Int32.Parse(Port), Username, Password))
 				{
+					SftpClient.HostKeyReceived += CheckHostKey;
 					SftpClient.Connect();
 
 					// A second SSH session runs "mkdir -p" because the shown SFTP calls create one
@@ -329,6 +342,7 @@ namespace com.galnotia.sw.core.io
 					{
 						using (SshClient SshClient = new SshClient(Host, Int32.Parse(Port), Username, Password))
 						{
+							SshClient.HostKeyReceived += CheckHostKey;
 							SshClient.Connect();
 							SshClient.RunCommand(String.Format("mkdir -p '{0}'", System.IO.Path.Combine(this.Path, Path).Replace("\\", "/").Replace("'", "'\\''")));
 							SshClient.Disconnect();
@@ -487,6 +501,7 @@ namespace com.galnotia.sw.core.io
 
 				using (SftpClient SftpClient = new SftpClient(Host, Int32.Parse(Port), Username, Password))
 				{
+					SftpClient.HostKeyReceived += CheckHostKey;
 					SftpClient.Connect();
 
 					// Returns from inside using, so the client is disposed without the explicit
@@ -515,6 +530,7 @@ namespace com.galnotia.sw.core.io
 
 				using (SftpClient SftpClient = new SftpClient(Host, Int32.Parse(Port), Username, Password))
 				{
+					SftpClient.HostKeyReceived += CheckHostKey;
 					SftpClient.Connect();
 
 					if (!SftpClient.Exists(SftpPath))
@@ -581,18 +597,28 @@ namespace com.galnotia.sw.core.io
 		private String ExtractValueForKey(String Key)
 		{
 			string[] SplitConnectionString_ = ConnectionString.Split(';');
-			// Matching is by prefix, case-insensitive: key "port" also matches an entry like
-			// "portal=...". When two entries match, SingleOrDefault below throws.
-			if (!SplitConnectionString_.Any(x => x.ToLowerInvariant().StartsWith(Key.ToLowerInvariant()))) return null;
+			// The key is the text before '=', matched whole, case-insensitive and with surrounding
+			// spaces ignored, so "port" does not match "portal=...". A key given twice makes
+			// SingleOrDefault below throw.
+			if (!SplitConnectionString_.Any(x => x.Split('=')[0].Trim().Equals(Key, StringComparison.OrdinalIgnoreCase))) return null;
 			else
 			{
-				String RawValue_ = SplitConnectionString_.SingleOrDefault(x => x.ToLowerInvariant().StartsWith(Key.ToLowerInvariant()));
+				String RawValue_ = SplitConnectionString_.SingleOrDefault(x => x.Split('=')[0].Trim().Equals(Key, StringComparison.OrdinalIgnoreCase));
 				string[] KeyAndValue_ = RawValue_.Split('=');
 				// Exactly one '=' is required, so a value containing '=' (e.g. a password "a=b")
 				// is rejected.
 				if (KeyAndValue_.Length != 2) throw new ArgumentException($"Invalid {Key} formatting. Passed: {RawValue_}");
 				return KeyAndValue_[1];
 			}
+		}
+
+		/// <summary>
+		/// Trusts the SSH server only when its host key has the configured fingerprint; without
+		/// one, every server is refused.
+		/// </summary>
+		private void CheckHostKey(Object Sender, HostKeyEventArgs HostKey)
+		{
+			HostKey.CanTrust = "SHA256:" + HostKey.FingerPrintSHA256 == Fingerprint;
 		}
 
 		private enum ProviderEnum

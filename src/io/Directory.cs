@@ -32,10 +32,10 @@ namespace com.galnotia.sw.core.io
             try
             {
                 if (String.IsNullOrEmpty(DirectoryName)) throw new Exception("No DirectoryName received");
-                // The lock name uses only the lower-cased DirectoryName, so the same name under
-                // different UnderlyingPath values shares one lock. Opening first and creating on
-                // failure lets every process reach the same named mutex.
-                try { m_ = Mutex.OpenExisting(@"Global\" + DirectoryName.ToLower() + EXT_MUTEX); } catch (Exception) { m_ = new Mutex(false, @"Global\" + DirectoryName.ToLower() + EXT_MUTEX); }
+                // The lock name uses only the lower-cased DirectoryName, with '\' made '/', so the
+                // same name under different UnderlyingPath values shares one lock. Opening first
+                // and creating on failure lets every process reach the same named mutex.
+                try { m_ = Mutex.OpenExisting(@"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); } catch (Exception) { m_ = new Mutex(false, @"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
                 // WaitOne with no timeout blocks until the lock is free; an abandoned mutex raises
                 // AbandonedMutexException, handled as a logged failure.
                 if (m_.WaitOne())
@@ -91,8 +91,8 @@ namespace com.galnotia.sw.core.io
         }
 
         /// <summary>
-        /// Returns whether the folder still exists afterwards, so true after a successful wait
-        /// means the delete did not take effect.
+        /// Returns true when the folder was there and is deleted, as DirectoryInfo keeps the Exists
+        /// it read before the delete; false when it was missing or after a logged failure.
         /// </summary>
         public static bool Delete(string DirectoryName, string UnderlyingPath = "", bool Recursive = true)
         {
@@ -100,7 +100,7 @@ namespace com.galnotia.sw.core.io
             try
             {
                 if (String.IsNullOrEmpty(DirectoryName)) throw new Exception("No DirectoryName received");
-                try { m_ = Mutex.OpenExisting(@"Global\" + DirectoryName.ToLower() + EXT_MUTEX); } catch (Exception) { m_ = new Mutex(false, @"Global\" + DirectoryName.ToLower() + EXT_MUTEX); }
+                try { m_ = Mutex.OpenExisting(@"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); } catch (Exception) { m_ = new Mutex(false, @"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
                 if (m_.WaitOne())
                 {
                     DirectoryInfo DirectoryObj_ = new DirectoryInfo(String.IsNullOrWhiteSpace(UnderlyingPath) ? DirectoryName : Path.Combine(UnderlyingPath, DirectoryName));

@@ -23,7 +23,8 @@ namespace com.galnotia.sw.core.io
         /// Suffix for the machine-wide mutex name. The lock key is built only from the lower-cased
         /// file name, never from the folder. So files with the same name in different folders share
         /// one lock, and names that differ only in case do too. For example, "Settings.acfg" gives
-        /// "Global\settings.acfg.file.mutex".
+        /// "Global\settings.acfg.file.mutex". Backslashes in a qualified name become '/', since
+        /// a mutex name can hold none after "Global\".
         /// </summary>
         private const string EXT_MUTEX = ".file.mutex";
 
@@ -66,8 +67,8 @@ namespace com.galnotia.sw.core.io
                 // unowned. The "Global\" prefix makes the name visible across sessions, not just
                 // within the current one. Readers and writers must build this name identically, or
                 // they will not exclude each other.
-                try { _Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower() + EXT_MUTEX); }
-                catch (Exception) { _Mutex = new Mutex(false, @"Global\" + FileName.ToLower() + EXT_MUTEX); }
+                try { _Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
+                catch (Exception) { _Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
 
                 // WaitOne without a timeout blocks until the lock is free, so a holder that never
                 // releases it stalls this call indefinitely.
@@ -156,8 +157,8 @@ namespace com.galnotia.sw.core.io
 
                 // Uses the same lock name as Write and Read, so synchronous and asynchronous
                 // callers in any process exclude each other on the same file name.
-                try { Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower() + EXT_MUTEX); }
-                catch (Exception sw) { Mutex = new Mutex(false, @"Global\" + FileName.ToLower() + EXT_MUTEX); }
+                try { Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
+                catch (Exception sw) { Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
 
                 if (Mutex.WaitOne())
                 {
@@ -238,8 +239,8 @@ namespace com.galnotia.sw.core.io
 
                 // Waits on the same lock as the writers, so a read never sees a file that is only
                 // partly written by a caller of this class.
-                try { _Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower() + EXT_MUTEX); }
-                catch (Exception sw) { _Mutex = new Mutex(false, @"Global\" + FileName.ToLower() + EXT_MUTEX); }
+                try { _Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
+                catch (Exception sw) { _Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
 
                 if (_Mutex.WaitOne())
                 {
@@ -288,8 +289,8 @@ namespace com.galnotia.sw.core.io
                     throw new Exception("The file doesn't exist");
 
                 // Shares its lock name with every other read and write of the same file name.
-                try { Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower() + EXT_MUTEX); }
-                catch (Exception sw) { Mutex = new Mutex(false, @"Global\" + FileName.ToLower() + EXT_MUTEX); }
+                try { Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
+                catch (Exception sw) { Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
 
                 if (Mutex.WaitOne())
                 {
@@ -404,11 +405,10 @@ namespace com.galnotia.sw.core.io
                 if (Entity == null)
                     throw new Exception("No object was supplied");
 
-                // Configuration goes to the application folder as "<lower-cased runtime type
-                // name>.acfg" and replaces any previous file. The name comes from the runtime
-                // type, while ConfigRead uses typeof(T), so a derived object saved through a
-                // base-typed T is stored under the derived name.
-                return File.Write(Entity.GetType().FullName.ToLower() + ".acfg", Serialize<T>(Entity), "", false);
+                // Configuration goes to the application folder as "<lower-cased T full
+                // name>.acfg" and replaces any previous file. The name comes from typeof(T), as in
+                // ConfigRead, so a derived object saved through a base-typed T is read back by T.
+                return File.Write(typeof(T).FullName.ToLower() + ".acfg", Serialize<T>(Entity), "", false);
             }
             catch (Exception) { return false; }
             finally { }
@@ -428,7 +428,7 @@ namespace com.galnotia.sw.core.io
                     throw new Exception("No object was supplied");
 
                 // Uses the same naming and replace-not-append rule as ConfigWrite.
-                return await File.WriteAsync(Entity.GetType().FullName.ToLower() + ".acfg", await SerializeAsync<T>(Entity), "", false);
+                return await File.WriteAsync(typeof(T).FullName.ToLower() + ".acfg", await SerializeAsync<T>(Entity), "", false);
             }
             catch (Exception) { return false; }
             finally { }

@@ -58,7 +58,7 @@ namespace com.galnotia.sw.core.io
                     if (m.WaitOne(Timeout.Infinite))
                     {
                         // Using statement with FileStream.
-                        using (FileStream stream = new FileStream(Path.Combine(DirectoryName, EntityFileName), FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
+                        using (FileStream stream = new FileStream(Path.Combine(DirectoryName, $"{typeof(TEntity).FullName}.ajson"), FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
                         {
                             string data = "";
                             // The whole file is read in one buffer whose size is stream.Length
@@ -109,7 +109,7 @@ namespace com.galnotia.sw.core.io
                     if (m.WaitOne(Timeout.Infinite))
                     {
                         // Using statement with FileStream.
-                        using (FileStream stream = new FileStream(Path.Combine(DirectoryName, EntityFileName), FileMode.Truncate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                        using (FileStream stream = new FileStream(Path.Combine(DirectoryName, $"{typeof(TEntity).FullName}.ajson"), FileMode.Truncate, FileAccess.ReadWrite, FileShare.ReadWrite))
                         {
                             // The whole collection is rewritten on each change, so write cost
                             // grows with the number of records of this type, not with the size of
@@ -150,21 +150,26 @@ namespace com.galnotia.sw.core.io
         {
             return await Task.Run(() =>
             {
-                var dataKey = typeof(TEntity).FullName;
-                var Cache = default(Dictionary<string, object>);
-                dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
-                (entities as List<TEntity>).Add(Entity);
-                // The cache holds the same list instance, so the rollback below also changes what
-                // later reads see.
-                Cache[dataKey] = entities;
-
-                var result = Flush(entities);
-                if (!result)
+                // One lock for all stores in the process, as they share the cached lists, spans
+                // the lookup, change and write.
+                lock (lockObject)
                 {
-                    (entities as List<TEntity>).Remove(Entity);
-                    return false;
+                    var dataKey = typeof(TEntity).FullName;
+                    var Cache = default(Dictionary<string, object>);
+                    dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
+                    (entities as List<TEntity>).Add(Entity);
+                    // The cache holds the same list instance, so the rollback below also changes what
+                    // later reads see.
+                    Cache[dataKey] = entities;
+
+                    var result = Flush(entities);
+                    if (!result)
+                    {
+                        (entities as List<TEntity>).Remove(Entity);
+                        return false;
+                    }
+                    return true;
                 }
-                return true;
             });
         }
         /// <summary>Do DB's ADD (INSERT) operation with an list of example Entitys. Somewhat equal to `ADD TO` operator with multiple insert.</summary>
@@ -174,33 +179,31 @@ namespace com.galnotia.sw.core.io
         {
             return await Task.Run(() =>
             {
-                var dataKey = typeof(TEntity).FullName;
-                var Cache = default(Dictionary<string, object>);
-                var entities = GetEntities<TEntity>(dataKey, out Cache);
-                // The lock is per FileStore instance and covers only the in-memory insertion, not
-                // the file write.
                 lock (lockObject)
                 {
+                    var dataKey = typeof(TEntity).FullName;
+                    var Cache = default(Dictionary<string, object>);
+                    var entities = GetEntities<TEntity>(dataKey, out Cache);
                     foreach (var e in Entitys)
                     {
                         (entities as List<TEntity>).Add(e);
                     }
-                }
 
-                Cache[dataKey] = entities;
+                    Cache[dataKey] = entities;
 
-                var result = Flush(entities);
-                if (!result)
-                {
-                    // Rollback removes by Equals, so with default reference equality only the very
-                    // instances added above are removed.
-                    foreach (var e in Entitys)
+                    var result = Flush(entities);
+                    if (!result)
                     {
-                        (entities as List<TEntity>).Remove(e);
+                        // Rollback removes by Equals, so with default reference equality only the very
+                        // instances added above are removed.
+                        foreach (var e in Entitys)
+                        {
+                            (entities as List<TEntity>).Remove(e);
+                        }
+                        return false;
                     }
-                    return false;
+                    return true;
                 }
-                return true;
             });
         }
         /// <summary>Do DB's QUERY (SELECT) operation. Somewhat equal to `FROM TABLENAME` operator</summary>
@@ -333,29 +336,32 @@ namespace com.galnotia.sw.core.io
 
             return await Task.Run(() =>
             {
-                var dataKey = typeof(TEntity).FullName;
-                var Cache = default(Dictionary<string, object>);
-                dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
-
-                // The matches are copied with ToList before any removal, so the list is not
-                // changed while the query is still enumerating it.
-                var RemovedElements = (entities as List<TEntity>).AsQueryable().Where(Expression).ToList<TEntity>();
-
-                if (RemovedElements == null || !RemovedElements.Any())
-                    return false;
-
-                foreach (TEntity item in RemovedElements)
+                lock (lockObject)
                 {
-                    (entities as List<TEntity>).Remove(item);
-                }
+                    var dataKey = typeof(TEntity).FullName;
+                    var Cache = default(Dictionary<string, object>);
+                    dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
 
-                var result = Flush(entities);
-                if (!result)
-                {
-                    (entities as List<TEntity>).AddRange(RemovedElements);
-                    return false;
+                    // The matches are copied with ToList before any removal, so the list is not
+                    // changed while the query is still enumerating it.
+                    var RemovedElements = (entities as List<TEntity>).AsQueryable().Where(Expression).ToList<TEntity>();
+
+                    if (RemovedElements == null || !RemovedElements.Any())
+                        return false;
+
+                    foreach (TEntity item in RemovedElements)
+                    {
+                        (entities as List<TEntity>).Remove(item);
+                    }
+
+                    var result = Flush(entities);
+                    if (!result)
+                    {
+                        (entities as List<TEntity>).AddRange(RemovedElements);
+                        return false;
+                    }
+                    return true;
                 }
-                return true;
             });
         }
         public async Task<bool> RemoveAsync<TEntity>(Expression<Func<TEntity, bool>> Expression) where TEntity : BaseClass, new()
@@ -363,7 +369,6 @@ namespace com.galnotia.sw.core.io
 
             return await Task.Run(() =>
             {
-                // The lock here spans the lookup, removal and write, unlike the string overload.
                 lock (lockObject)
                 {
                     var dataKey = typeof(TEntity).FullName;
@@ -398,26 +403,28 @@ namespace com.galnotia.sw.core.io
         {
             return await Task.Run(() =>
             {
-                var dataKey = typeof(TEntity).FullName;
-                var Cache = default(Dictionary<string, object>);
-                dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
                 lock (lockObject)
                 {
-                    // The incoming sequence is copied first so it is read only once while
-                    // removing. Items not in the store are skipped silently.
+                    var dataKey = typeof(TEntity).FullName;
+                    var Cache = default(Dictionary<string, object>);
+                    dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
+                    // The incoming sequence is copied first so it is read only once while removing.
+                    // Items not in the store are skipped, and only those removed are put back on a
+                    // failed write.
+                    var Removed = new List<TEntity>();
                     foreach (var e in Entitys.ToList())
                     {
-                        (entities as List<TEntity>).Remove(e);
+                        if ((entities as List<TEntity>).Remove(e)) Removed.Add(e);
                     }
-                }
 
-                var result = Flush(entities);
-                if (!result)
-                {
-                    (entities as List<TEntity>).AddRange(Entitys);
-                    return false;
+                    var result = Flush(entities);
+                    if (!result)
+                    {
+                        (entities as List<TEntity>).AddRange(Removed);
+                        return false;
+                    }
+                    return true;
                 }
-                return true;
             });
         }
         /// <summary>Do DB's UPDATE operation with an example Entity. Somewhat equal to `UPDATE SET` operator</summary>
@@ -427,22 +434,25 @@ namespace com.galnotia.sw.core.io
         {
             return await Task.Run(() =>
             {
-                var dataKey = typeof(TEntity).FullName;
-                var Cache = default(Dictionary<string, object>);
-                dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
+                lock (lockObject)
+                {
+                    var dataKey = typeof(TEntity).FullName;
+                    var Cache = default(Dictionary<string, object>);
+                    dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
 
-                // Matching is by Id. SingleOrDefault throws if two stored records share the Id.
-                // The ToList copy is searched, but the result is still the same instance as in the
-                // cached list, so IndexOf finds it.
-                var result = (entities as List<TEntity>).ToList<TEntity>().SingleOrDefault<TEntity>(x => x.Id == Entity.Id);
-                if (result == null)
-                    return false;
+                    // Matching is by Id. SingleOrDefault throws if two stored records share the Id.
+                    // The ToList copy is searched, but the result is still the same instance as in the
+                    // cached list, so IndexOf finds it.
+                    var result = (entities as List<TEntity>).ToList<TEntity>().SingleOrDefault<TEntity>(x => x.Id == Entity.Id);
+                    if (result == null)
+                        return false;
 
-                (entities as List<TEntity>)[(entities as List<TEntity>).IndexOf(result)] = Entity;
+                    (entities as List<TEntity>)[(entities as List<TEntity>).IndexOf(result)] = Entity;
 
-                // On a failed write the replacement stays in memory, so the cache can differ from
-                // the file until it is reloaded.
-                return Flush(entities);
+                    // On a failed write the replacement stays in memory, so the cache can differ from
+                    // the file until it is reloaded.
+                    return Flush(entities);
+                }
             });
         }
         /// <summary>Do DB's UPDATE operation with an list of example Entitys. Somewhat equal to `UPDATE SET` operator with multple update.</summary>
@@ -452,22 +462,28 @@ namespace com.galnotia.sw.core.io
         {
             return await Task.Run(() =>
             {
-                var dataKey = typeof(TEntity).FullName;
-                var Cache = default(Dictionary<string, object>);
-                dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
-
-                foreach (var Entity in Entitys)
+                lock (lockObject)
                 {
-                    // Stopping at the first unknown Id leaves earlier replacements in memory
-                    // without writing them to the file.
-                    var result = (entities as List<TEntity>).ToList<TEntity>().SingleOrDefault<TEntity>(x => x.Id == Entity.Id);
-                    if (result == null)
+                    var dataKey = typeof(TEntity).FullName;
+                    var Cache = default(Dictionary<string, object>);
+                    dynamic entities = GetEntities<TEntity>(dataKey, out Cache);
+
+                    // Every Id must be stored before any is replaced, so an unknown Id changes
+                    // nothing.
+                    if (Entitys.Any(Entity => !(entities as List<TEntity>).Any(x => x.Id == Entity.Id)))
                         return false;
 
-                    (entities as List<TEntity>)[(entities as List<TEntity>).IndexOf(result)] = Entity;
-                }
+                    foreach (var Entity in Entitys)
+                    {
+                        var result = (entities as List<TEntity>).ToList<TEntity>().SingleOrDefault<TEntity>(x => x.Id == Entity.Id);
+                        if (result == null)
+                            return false;
 
-                return Flush(entities);
+                        (entities as List<TEntity>)[(entities as List<TEntity>).IndexOf(result)] = Entity;
+                    }
+
+                    return Flush(entities);
+                }
             });
         }
         /// <summary>
@@ -475,45 +491,42 @@ namespace com.galnotia.sw.core.io
         /// dictionary of lists.
         /// </summary>
         private static MemoryCache Cache = MemoryCache.Default;
-        private string EntityFileName;
         /// <summary>
-        /// DirectoryName is static, so the path from the most recently built FileStore is used by
-        /// all instances.
+        /// The path of this store, from its connection string.
         /// </summary>
-        private static string DirectoryName;
+        private string DirectoryName;
         private String CacheName;
         private const String DefaultCacheName = "FileStore";
         private dynamic GetEntities<TEntity>(string dataKey, out Dictionary<string, object> cache)
         {
-            // The file name is set here on every lookup, so Load and Flush, which read
-            // EntityFileName, always act on the file of the type fetched last; each public method
-            // calls GetEntities before Flush for this reason. For example, type A.B maps to
-            // "A.B.ajson".
-            EntityFileName = $"{dataKey}.ajson";
-            cache = Cache[CacheName] as Dictionary<string, object>;
-
-            if (!cache.ContainsKey(dataKey))
+            // Taken under the writers' lock, so a read never swaps a list that a write is changing.
+            lock (lockObject)
             {
-                // The cache entry is created empty so the empty-list check below sends the first
-                // access for a type to the file.
-                cache[dataKey] = new List<TEntity>();
-            }
-            var entities = cache[dataKey];
-            // An empty cached list counts as not loaded, so a type with no records goes back to
-            // the file on every access rather than being served from memory.
-            if (entities == null || (entities as List<TEntity>).Count <= 0)
-            {
-                // Load returns null both for an empty file (JSON of "" deserializes to null) and
-                // when the wait fails, and the next line turns either into a new empty list.
-                entities = Load<TEntity>();
-                if (entities == null)
-                    entities = new List<TEntity>();
-                cache[dataKey] = entities;
-            }
+                cache = Cache[CacheName] as Dictionary<string, object>;
 
-            return entities;
+                if (!cache.ContainsKey(dataKey))
+                {
+                    // The cache entry is created empty so the empty-list check below sends the first
+                    // access for a type to the file.
+                    cache[dataKey] = new List<TEntity>();
+                }
+                var entities = cache[dataKey];
+                // An empty cached list counts as not loaded, so a type with no records goes back to
+                // the file on every access rather than being served from memory.
+                if (entities == null || (entities as List<TEntity>).Count <= 0)
+                {
+                    // Load returns null both for an empty file (JSON of "" deserializes to null) and
+                    // when the wait fails, and the next line turns either into a new empty list.
+                    entities = Load<TEntity>();
+                    if (entities == null)
+                        entities = new List<TEntity>();
+                    cache[dataKey] = entities;
+                }
+
+                return entities;
+            }
         }
-        private object lockObject = new Object();
+        private static object lockObject = new Object();
         private dynamic GetEntities<TEntity>()
         where TEntity : BaseClass, new()
         {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.IO;
 using System.IO.MemoryMappedFiles;
+using System.Collections.Concurrent;
 
 namespace com.galnotia.sw.core.io
 {
@@ -11,6 +12,12 @@ namespace com.galnotia.sw.core.io
     {
         private const string EXT_MUTEX = ".memory.mutex";
         private const string EXT_MMF = ".mmf";
+
+        /// <summary>
+        /// The mapping that Write made last for each name, held open so the shared memory lives
+        /// on until the next Write of that name replaces it.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, MemoryMappedFile> Mappings = new ConcurrentDictionary<string, MemoryMappedFile>();
 
         public MemoryFile()
         {
@@ -55,8 +62,11 @@ namespace com.galnotia.sw.core.io
                 {
                     // The capacity is the UTF-8 byte count of Content plus one for the NUL that
                     // ends it, e.g. "abc" gives 4 bytes; the NUL also hides the tail of a longer
-                    // earlier content under the same name.
+                    // earlier content under the same name. The earlier mapping is closed first, so
+                    // a longer content gets a new mapping of its own size.
+                    if (Mappings.TryRemove(FileName.ToLower(), out MemoryMappedFile _Earlier)) _Earlier.Dispose();
                     _MemoryMappedFile = MemoryMappedFile.CreateOrOpen(FileName.ToLower() + EXT_MMF, System.Text.Encoding.UTF8.GetByteCount(Content) + 1);
+                    Mappings[FileName.ToLower()] = _MemoryMappedFile;
                     _StreamWriter = new StreamWriter(_MemoryMappedFile.CreateViewStream());
 
                     _StreamWriter.Write(Content + "\0");
@@ -71,8 +81,7 @@ namespace com.galnotia.sw.core.io
             }
             finally
             {
-                // The mapping is dropped without Dispose, so the shared memory lives on until this
-                // object is finalized.
+                // The mapping stays open in Mappings, so the shared memory lives on.
                 _MemoryMappedFile = null;
 
                 if (_Mutex != null)

@@ -39,11 +39,11 @@ namespace com.galnotia.sw.core.io
                 {
                     // The lock key is the lower-cased file name only, so the same name in two
                     // different folders shares a single lock.
-                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower() + ".file.mutex");
+                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower().Replace('\\', '/') + ".file.mutex");
                 }
                 catch (Exception)
                 {
-                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower() + ".file.mutex");
+                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower().Replace('\\', '/') + ".file.mutex");
                 }
 
                 if (_Mutex.WaitOne())
@@ -97,9 +97,9 @@ namespace com.galnotia.sw.core.io
             }
             finally
             {
-                // Release runs on every path, also when the error came before WaitOne; the mutex
-                // is never disposed.
-                if (_Mutex != null) _Mutex.ReleaseMutex();
+                // Release runs on every path, also when the error came before WaitOne, and the
+                // mutex is disposed after it.
+                if (_Mutex != null) { _Mutex.ReleaseMutex(); _Mutex.Dispose(); }
             }
         }
 
@@ -113,11 +113,11 @@ namespace com.galnotia.sw.core.io
 
                 try
                 {
-                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower() + ".file.mutex");
+                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower().Replace('\\', '/') + ".file.mutex");
                 }
                 catch (Exception)
                 {
-                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower() + ".file.mutex");
+                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower().Replace('\\', '/') + ".file.mutex");
                 }
 
                 if (_Mutex.WaitOne())
@@ -169,7 +169,7 @@ namespace com.galnotia.sw.core.io
             }
             finally
             {
-                if (_Mutex != null) _Mutex.ReleaseMutex();
+                if (_Mutex != null) { _Mutex.ReleaseMutex(); _Mutex.Dispose(); }
             }
         }
 
@@ -187,11 +187,11 @@ namespace com.galnotia.sw.core.io
 
                 try
                 {
-                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower() + ".file.mutex");
+                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower().Replace('\\', '/') + ".file.mutex");
                 }
                 catch (Exception)
                 {
-                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower() + ".file.mutex");
+                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower().Replace('\\', '/') + ".file.mutex");
                 }
 
                 if (_Mutex.WaitOne())
@@ -216,7 +216,7 @@ namespace com.galnotia.sw.core.io
             }
             finally
             {
-                if (_Mutex != null) _Mutex.ReleaseMutex();
+                if (_Mutex != null) { _Mutex.ReleaseMutex(); _Mutex.Dispose(); }
             }
         }
 
@@ -232,11 +232,11 @@ namespace com.galnotia.sw.core.io
 
                 try
                 {
-                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower() + ".file.mutex");
+                    _Mutex = Mutex.OpenExisting("Global\\" + FileName.ToLower().Replace('\\', '/') + ".file.mutex");
                 }
                 catch (Exception)
                 {
-                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower() + ".file.mutex");
+                    _Mutex = new Mutex(false, "Global\\" + FileName.ToLower().Replace('\\', '/') + ".file.mutex");
                 }
 
                 if (_Mutex.WaitOne())
@@ -257,7 +257,7 @@ namespace com.galnotia.sw.core.io
             }
             finally
             {
-                if (_Mutex != null) _Mutex.ReleaseMutex();
+                if (_Mutex != null) { _Mutex.ReleaseMutex(); _Mutex.Dispose(); }
             }
 
         }
@@ -268,9 +268,9 @@ namespace com.galnotia.sw.core.io
             {
                 if (Entity == null) throw new Exception("No object was supplied");
 
-                // Append is false, so each save replaces the whole ".acfg" file named after the
-                // runtime type.
-                return Write(Entity.GetType().FullName.ToLower() + ".acfg", Serialize<T>(Entity), "", false);
+                // Append is false, so each save replaces the whole ".acfg" file named after T, the
+                // type that ConfigRead reads back.
+                return Write(typeof(T).FullName.ToLower() + ".acfg", Serialize<T>(Entity), "", false);
             }
             catch (Exception)
             {
@@ -287,7 +287,7 @@ namespace com.galnotia.sw.core.io
             {
                 if (Entity == null) throw new Exception("No object was supplied");
 
-                string _FileName = Entity.GetType().FullName.ToLower() + ".acfg";
+                string _FileName = typeof(T).FullName.ToLower() + ".acfg";
                 string _Content = await SerializeAsync<T>(Entity);
 
                 return await WriteAsync(_FileName, _Content, "", false);
@@ -306,8 +306,7 @@ namespace com.galnotia.sw.core.io
         {
             try
             {
-                // The name comes from typeof(T), not from the runtime type, so a file saved from a
-                // derived instance is not found here.
+                // The name comes from typeof(T), as in ConfigWrite.
                 return Deserialize<T>(Read(typeof(T).FullName.ToLower() + ".acfg"));
             }
             catch (Exception)

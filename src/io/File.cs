@@ -158,7 +158,7 @@ namespace com.galnotia.sw.core.io
                 // Uses the same lock name as Write and Read, so synchronous and asynchronous
                 // callers in any process exclude each other on the same file name.
                 try { Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
-                catch (Exception sw) { Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
+                catch (Exception) { Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
 
                 if (Mutex.WaitOne())
                 {
@@ -240,7 +240,7 @@ namespace com.galnotia.sw.core.io
                 // Waits on the same lock as the writers, so a read never sees a file that is only
                 // partly written by a caller of this class.
                 try { _Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
-                catch (Exception sw) { _Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
+                catch (Exception) { _Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
 
                 if (_Mutex.WaitOne())
                 {
@@ -290,7 +290,7 @@ namespace com.galnotia.sw.core.io
 
                 // Shares its lock name with every other read and write of the same file name.
                 try { Mutex = Mutex.OpenExisting(@"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
-                catch (Exception sw) { Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
+                catch (Exception) { Mutex = new Mutex(false, @"Global\" + FileName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
 
                 if (Mutex.WaitOne())
                 {

@@ -36,13 +36,13 @@ namespace com.galnotia.sw.core.system
                 List<Type> RetVal = new List<Type>();
                 foreach (String Namespace in Namespaces)
                 {
-                    foreach (Assembly ass in System.AppDomain.CurrentDomain.GetAssemblies())
+                    foreach (Assembly LoadedAssembly in System.AppDomain.CurrentDomain.GetAssemblies())
                     {
-                        if (ass.GetName().Name.ToLower() == Namespace.ToLower())
+                        if (LoadedAssembly.GetName().Name.ToLower() == Namespace.ToLower())
                         {
                             // GetTypes throws ReflectionTypeLoadException when some type cannot
                             // load, which makes the whole call return null.
-                            foreach(Type type in ass.GetTypes())
+                            foreach(Type type in LoadedAssembly.GetTypes())
                             {
                                 //We only want Classes
                                 if (type.IsPublic && type.IsClass)

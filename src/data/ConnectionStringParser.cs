@@ -29,8 +29,7 @@ namespace com.galnotia.sw.core.data
 
             // SingleOrDefault throws when the key is given twice; the value is everything after
             // the first '=', so a value containing '=' stays whole.
-            var val = query.SingleOrDefault().Split(new[] { '=' }, 2)[1];
-            return val;
+            return query.SingleOrDefault().Split(new[] { '=' }, 2)[1];
         } //GetValue
     } //ConnectionStringParser
 }

@@ -210,17 +210,16 @@ namespace com.galnotia.sw.core.io
         /// <returns>The IQueryable&lt;TEntity&gt; result where TEntity: class, new()</returns>
         public async Task<IEnumerable<TEntity>> GetAllAsync<TEntity>() where TEntity : BaseClass, new()
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return GetEntities<TEntity>();
             });
-            return result;
         }
         /// <summary>Do DB's QUERY (SELECT) operation with paging. Somewhat equal to `FROM TABLENAME` operator</summary>
         /// <returns>The IQueryable&lt;TEntity&gt; result where TEntity: class, new()</returns>
         public async Task<IEnumerable<TEntity>> GetAsync<TEntity>(string Expression, int Page = 0, int PageSize = 0) where TEntity : BaseClass, new()
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var dataKey = typeof(TEntity).FullName;
                 var Cache = default(Dictionary<string, object>);
@@ -259,11 +258,10 @@ namespace com.galnotia.sw.core.io
                     return (entities as List<TEntity>).AsQueryable().Where(Expression).Skip(Page * PageSize).Take(PageSize);
                 }
             });
-            return result;
         }
         public async Task<IEnumerable<TEntity>> GetAsync<TEntity>(Expression<Func<TEntity, bool>> Expression, int Page = 0, int PageSize = 0) where TEntity : BaseClass, new()
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var dataKey = typeof(TEntity).FullName;
                 var Cache = default(Dictionary<string, object>);
@@ -292,11 +290,10 @@ namespace com.galnotia.sw.core.io
                     return (entities as List<TEntity>).AsQueryable().Where(Expression).Skip(Page * PageSize).Take(PageSize);
                 }
             });
-            return result;
         }
         public async Task<TEntity> GetOneAsync<TEntity>(Expression<Func<TEntity, bool>> Expression) where TEntity : BaseClass, new()
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var dataKey = typeof(TEntity).FullName;
                 var Cache = default(Dictionary<string, object>);
@@ -306,11 +303,10 @@ namespace com.galnotia.sw.core.io
                 // none match.
                 return (entities as List<TEntity>).AsQueryable().SingleOrDefault(Expression);
             });
-            return result;
         }
         public async Task<TEntity> GetOneAsync<TEntity>(string Expression) where TEntity : BaseClass, new()
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var dataKey = typeof(TEntity).FullName;
                 var Cache = default(Dictionary<string, object>);
@@ -326,7 +322,6 @@ namespace com.galnotia.sw.core.io
 
                 return data.First();
             });
-            return result;
         }
         /// <summary>Do DB's REMOVE (DELETE) operation with an example Expression. Somewhat equal to `DELETE FROM WHERE` operator</summary>
         /// <param name = "Expression">The example linq to object expression</param>

@@ -156,9 +156,7 @@ namespace com.galnotia.sw.core.io
                     {
                         _StreamReader = new StreamReader(_MemoryMappedFile.CreateViewStream());
                         // Everything up to the NUL that Write puts after the content comes back.
-                        var _Content = _StreamReader.ReadToEnd().Split('\0')[0];
-
-                        return _Content;
+                        return _StreamReader.ReadToEnd().Split('\0')[0];
                     }
                 }
 

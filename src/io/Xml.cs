@@ -287,10 +287,7 @@ namespace com.galnotia.sw.core.io
             {
                 if (Entity == null) throw new Exception("No object was supplied");
 
-                string _FileName = typeof(T).FullName.ToLower() + ".acfg";
-                string _Content = await SerializeAsync<T>(Entity);
-
-                return await WriteAsync(_FileName, _Content, "", false);
+                return await WriteAsync(typeof(T).FullName.ToLower() + ".acfg", await SerializeAsync<T>(Entity), "", false);
             }
             catch (Exception)
             {
@@ -322,9 +319,7 @@ namespace com.galnotia.sw.core.io
         {
             try
             {
-                string _Content = await ReadAsync(typeof(T).FullName.ToLower() + ".acfg");
-
-                return await DeserializeAsync<T>(_Content);
+                return await DeserializeAsync<T>(await ReadAsync(typeof(T).FullName.ToLower() + ".acfg"));
             }
             catch (Exception)
             {

@@ -200,17 +200,12 @@ namespace com.galnotia.sw.core.io
 
 		private async Task<Boolean> DeleteFromFtpAsync(params String[] FullPaths)
 		{
-			String FtpHost = Host;
-			String FtpPort = Port;
-			String FtpUsername = Username;
-			String FtpPassword = Password;
-
 			using (FtpClient FtpClient = new FtpClient())
 			{
-				FtpClient.Host = FtpHost;
+				FtpClient.Host = Host;
 				// Throws when the port key is missing, since Int32.Parse rejects null.
-				FtpClient.Port = Int32.Parse(FtpPort);
-				FtpClient.Credentials = new NetworkCredential(FtpUsername, FtpPassword);
+				FtpClient.Port = Int32.Parse(Port);
+				FtpClient.Credentials = new NetworkCredential(Username, Password);
 
 				FtpClient.Connect();
 
@@ -230,11 +225,6 @@ namespace com.galnotia.sw.core.io
 		private Boolean DeleteFromSftp(params String[] FullPaths)
 		{
 			{
-				String Host = this.Host;
-				String Port = this.Port;
-				String Username = this.Username;
-				String Password = this.Password;
-
 				using (SftpClient SftpClient = new SftpClient(Host, Int32.Parse(Port), Username, Password))
 				{
 					SftpClient.HostKeyReceived += CheckHostKey;
@@ -268,17 +258,13 @@ namespace com.galnotia.sw.core.io
 		/// </summary>
 		private async Task<Boolean> SaveToFtpAsync(String FileName, String Path = "", params Object[] Args)
 		{
-			String FtpHost = Host;
-			String FtpPort = Port;
 			String FtpPath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
-			String FtpUsername = Username;
-			String FtpPassword = Password;
 
 			using (FtpClient FtpClient = new FtpClient())
 			{
-				FtpClient.Host = FtpHost;
-				FtpClient.Port = Int32.Parse(FtpPort);
-				FtpClient.Credentials = new NetworkCredential(FtpUsername, FtpPassword);
+				FtpClient.Host = Host;
+				FtpClient.Port = Int32.Parse(Port);
+				FtpClient.Credentials = new NetworkCredential(Username, Password);
 
 				FtpClient.Connect();
 
@@ -324,11 +310,7 @@ namespace com.galnotia.sw.core.io
 		private Boolean SaveToSftp(String FileName, String Path = "", params Object[] Args)
 		{
 			{
-				String Host = this.Host;
-				String Port = this.Port;
 				String SftpPath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
-				String Username = this.Username;
-				String Password = this.Password;
 
 				using (SftpClient SftpClient = new SftpClient(Host, Int32.Parse(Port), Username, Password))
 				{
@@ -420,17 +402,13 @@ namespace com.galnotia.sw.core.io
 
 		private async Task<Byte[]> GetBytesFromFtpAsync(String FileName, String Path = "")
 		{
-			String FtpHost = Host;
-			String FtpPort = Port;
 			String FtpPath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
-			String FtpUsername = Username;
-			String FtpPassword = Password;
 
 			using (FtpClient FtpClient = new FtpClient())
 			{
-				FtpClient.Host = FtpHost;
-				FtpClient.Port = Int32.Parse(FtpPort);
-				FtpClient.Credentials = new NetworkCredential(FtpUsername, FtpPassword);
+				FtpClient.Host = Host;
+				FtpClient.Port = Int32.Parse(Port);
+				FtpClient.Credentials = new NetworkCredential(Username, Password);
 
 				FtpClient.Connect();
 
@@ -458,18 +436,14 @@ namespace com.galnotia.sw.core.io
 
 		private async Task<Stream> GetStreamFromFtpAsync(String FileName, String Path = "")
 		{
-			String FtpHost = Host;
-			String FtpPort = Port;
 			String FtpPath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
-			String FtpUsername = Username;
-			String FtpPassword = Password;
 			MemoryStream ReturnStream = new MemoryStream();
 
 			using (FtpClient FtpClient = new FtpClient())
 			{
-				FtpClient.Host = FtpHost;
-				FtpClient.Port = Int32.Parse(FtpPort);
-				FtpClient.Credentials = new NetworkCredential(FtpUsername, FtpPassword);
+				FtpClient.Host = Host;
+				FtpClient.Port = Int32.Parse(Port);
+				FtpClient.Credentials = new NetworkCredential(Username, Password);
 
 				FtpClient.Connect();
 
@@ -492,11 +466,7 @@ namespace com.galnotia.sw.core.io
 		{
 			return await Task.Run(() =>
 			{
-				String Host = this.Host;
-				String Port = this.Port;
 				String SftpPath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
-				String Username = this.Username;
-				String Password = this.Password;
 				MemoryStream ReturnStream = new MemoryStream();
 
 				using (SftpClient SftpClient = new SftpClient(Host, Int32.Parse(Port), Username, Password))
@@ -521,11 +491,7 @@ namespace com.galnotia.sw.core.io
 		{
 			return await Task.Run(() =>
 			{
-				String Host = this.Host;
-				String Port = this.Port;
 				String SftpPath = System.IO.Path.Combine(this.Path, Path, FileName).Replace("\\", "/");
-				String Username = this.Username;
-				String Password = this.Password;
 				MemoryStream ReturnStream = new MemoryStream();
 
 				using (SftpClient SftpClient = new SftpClient(Host, Int32.Parse(Port), Username, Password))

@@ -28,17 +28,17 @@ namespace com.galnotia.sw.core.io
         /// </summary>
         public static bool Create(string DirectoryName, string UnderlyingPath = "")
         {
-            Mutex m_ = null;
+            Mutex _Mutex = null;
             try
             {
                 if (String.IsNullOrEmpty(DirectoryName)) throw new Exception("No DirectoryName received");
                 // The lock name uses only the lower-cased DirectoryName, with '\' made '/', so the
                 // same name under different UnderlyingPath values shares one lock. Opening first
                 // and creating on failure lets every process reach the same named mutex.
-                try { m_ = Mutex.OpenExisting(@"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); } catch (Exception) { m_ = new Mutex(false, @"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
+                try { _Mutex = Mutex.OpenExisting(@"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); } catch (Exception) { _Mutex = new Mutex(false, @"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
                 // WaitOne with no timeout blocks until the lock is free; an abandoned mutex raises
                 // AbandonedMutexException, handled as a logged failure.
-                if (m_.WaitOne())
+                if (_Mutex.WaitOne())
                 {
                     DirectoryInfo DirectoryObj_ = System.IO.Directory.CreateDirectory(String.IsNullOrWhiteSpace(UnderlyingPath) ? DirectoryName : Path.Combine(UnderlyingPath, DirectoryName));
                     return DirectoryObj_.Exists;
@@ -77,8 +77,8 @@ namespace com.galnotia.sw.core.io
             {
                 // ReleaseMutex is also reached when WaitOne was never acquired, e.g. on
                 // abandonment, and then throws from finally.
-                if (m_ != null) { m_.ReleaseMutex(); m_.Dispose(); }
-                m_ = null;
+                if (_Mutex != null) { _Mutex.ReleaseMutex(); _Mutex.Dispose(); }
+                _Mutex = null;
             }
         }
 
@@ -96,12 +96,12 @@ namespace com.galnotia.sw.core.io
         /// </summary>
         public static bool Delete(string DirectoryName, string UnderlyingPath = "", bool Recursive = true)
         {
-            Mutex m_ = null;
+            Mutex _Mutex = null;
             try
             {
                 if (String.IsNullOrEmpty(DirectoryName)) throw new Exception("No DirectoryName received");
-                try { m_ = Mutex.OpenExisting(@"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); } catch (Exception) { m_ = new Mutex(false, @"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
-                if (m_.WaitOne())
+                try { _Mutex = Mutex.OpenExisting(@"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); } catch (Exception) { _Mutex = new Mutex(false, @"Global\" + DirectoryName.ToLower().Replace('\\', '/') + EXT_MUTEX); }
+                if (_Mutex.WaitOne())
                 {
                     DirectoryInfo DirectoryObj_ = new DirectoryInfo(String.IsNullOrWhiteSpace(UnderlyingPath) ? DirectoryName : Path.Combine(UnderlyingPath, DirectoryName));
                     // With Recursive false, a non-empty folder throws and is logged, returning
@@ -139,8 +139,8 @@ namespace com.galnotia.sw.core.io
             }
             finally
             {
-                if (m_ != null) { m_.ReleaseMutex(); m_.Dispose(); }
-                m_ = null;
+                if (_Mutex != null) { _Mutex.ReleaseMutex(); _Mutex.Dispose(); }
+                _Mutex = null;
             }
         }
 

@@ -322,13 +322,13 @@ namespace com.galnotia.sw.core
 
                     ms.Position = 0;
                     //read and uncompress data back into the correct sized buffer named Source
-                    using (GZipStream UCStream = new GZipStream(ms, System.IO.Compression.CompressionMode.Decompress))
+                    using (GZipStream DecompressionStream = new GZipStream(ms, System.IO.Compression.CompressionMode.Decompress))
                     {
                         int Offset = 0;
                         int BytesRead;
                         // A single Read may return fewer bytes than asked for, so reading loops
                         // until the buffer is full or the stream ends.
-                        while (Offset < Source.Length && (BytesRead = UCStream.Read(Source, Offset, Source.Length - Offset)) > 0)
+                        while (Offset < Source.Length && (BytesRead = DecompressionStream.Read(Source, Offset, Source.Length - Offset)) > 0)
                         {
                             Offset += BytesRead;
                         }
